@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using VelviNex.Shared.Models;
+
+namespace VelviNex.Shared.Data;
+
+/// <summary>
+/// Static facade.
+/// </summary>
+public static class ProfileService
+{
+    /// <summary>
+    /// Replaceable so that another IProfileService can be put in place. All static calls go through
+    /// whatever is set here.
+    /// </summary>
+    public static IProfileService Instance { get; set; } = new DefaultProfileService();
+
+    public static IEnumerable<VelviNex.Shared.Models.Profile> List() => Instance.List();
+    public static void Save(VelviNex.Shared.Models.Profile p) => Instance.Save(p);
+    public static bool TryLoad(string name, out VelviNex.Shared.Models.Profile? p) => Instance.TryLoad(name, out p);
+}

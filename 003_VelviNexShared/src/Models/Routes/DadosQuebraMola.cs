@@ -1,0 +1,11 @@
+namespace VelviNex.Shared.Models.Routes
+{
+    public class DadosQuebraMola
+    {
+        /// <summary>
+        /// Speed bump size, small unless set, plus its length in metres.
+        /// </summary>
+        public TamanhoEstrutura Tamanho { get; set; } = TamanhoEstrutura.Pequena;
+        public double ComprimentoM { get; set; }
+    }
+}
