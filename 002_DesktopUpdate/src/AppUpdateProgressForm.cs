@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using VelviNex.Shared.Formatting;
-using VelviNex.Shared.Services;
 using VelviNex.Shared.Update.AppUpdater;
 
 namespace DesktopUpdate;

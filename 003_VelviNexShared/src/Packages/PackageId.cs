@@ -28,7 +28,7 @@ public static class PackageId
     /// Prefers the catalogue id and falls back to the archive file name without extension; returns
     /// an empty string when there is nothing usable.
     /// </summary>
-    public static string ResolveRemoteId(ContentKind kind, Shared.ContentMeta? meta)
+    public static string ResolveRemoteId(ContentKind kind, ContentMeta? meta)
     {
         if (meta is null) return "";
 

@@ -59,7 +59,7 @@ public static class PackageInstaller
             // The archive contract is checked before anything is written, so a bad archive leaves
             // the installed folder untouched.
             ValidateZipContract(request.ZipPath, request.Kind, expectedId, request.RequireMetaJson);
-            PackageExtractor.ExtractZipSafe(request.ZipPath, staging, overwrite: false);
+            PackageExtractor.ExtractZipSafe(request.ZipPath, staging, cleanDestination: false);
             EnsurePrimaryAtRootIfNeeded(staging, request.Kind, expectedId, request.RequirePrimaryAtRoot);
             ValidateInstalledFolder(staging, request.Kind, expectedId, request.RequireMetaJson);
 
@@ -134,7 +134,7 @@ public static class PackageInstaller
         {
             // Routes must have a root-level primary file, while vehicles are accepted with a
             // primary-extension file anywhere in the archive.
-            if (kind == ContentKind.Route)
+            if (kind == ContentKind.Routes)
                 throw new InvalidOperationException($"Zip sem arquivo principal {expectedId}.rou.");
 
             if (!zipForRead.Entries.Any(x => x.FullName.EndsWith(
@@ -160,7 +160,7 @@ public static class PackageInstaller
 
         // Routes can have additional auxiliary route files; do not force promotion
         // of a nested route into the root contract location.
-        if (kind == ContentKind.Route)
+        if (kind == ContentKind.Routes)
             return;
 
         if (!requirePrimaryAtRoot)

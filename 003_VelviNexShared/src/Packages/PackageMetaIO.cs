@@ -38,7 +38,7 @@ public static class PackageMetaIO
     {
         Directory.CreateDirectory(folderPath);
         var metaPath = PackagePaths.GetMetaPath(folderPath);
-        var json = JsonConvert.SerializeObject(meta, Formatting.Indented);
+        var json = JsonConvert.SerializeObject(meta, Newtonsoft.Json.Formatting.Indented);
         File.WriteAllText(metaPath, json);
     }
 }

@@ -12,10 +12,10 @@ public static class PackagePaths
     /// Every kind other than Route maps to the vehicle folder and extension.
     /// </summary>
     public static string GetFolderName(ContentKind kind)
-        => kind == ContentKind.Route ? "routes" : "vehicles";
+        => kind == ContentKind.Routes ? "routes" : "vehicles";
 
     public static string GetPrimaryExtension(ContentKind kind)
-        => kind == ContentKind.Route ? ".rou" : ".vel";
+        => kind == ContentKind.Routes ? ".rou" : ".vel";
 
     public static string GetKindRoot(string baseDir, ContentKind kind)
         => Path.Combine(baseDir, GetFolderName(kind));

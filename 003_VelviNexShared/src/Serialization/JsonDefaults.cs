@@ -32,9 +32,9 @@ public static class RouteJsonContract
   public static string Serialize(Rota rota, bool compact = true, bool indented = true)
   {
     if (compact)
-      return JsonConvert.SerializeObject(CompactForSave(rota), indented ? Formatting.Indented : Formatting.None, JsonDefaults.SnakeCase);
+      return JsonConvert.SerializeObject(CompactForSave(rota), indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, JsonDefaults.SnakeCase);
 
-    return JsonConvert.SerializeObject(rota, indented ? Formatting.Indented : Formatting.None, JsonDefaults.SnakeCase);
+    return JsonConvert.SerializeObject(rota, indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, JsonDefaults.SnakeCase);
   }
 
   /// <summary>

@@ -15,7 +15,7 @@ public static class VehicleJsonContract
     public static string Serialize(Veiculo vehicle, bool indented = true)
     {
         vehicle = VehicleNormalizer.Normalize(vehicle);
-        return JsonConvert.SerializeObject(vehicle, indented ? Formatting.Indented : Formatting.None);
+        return JsonConvert.SerializeObject(vehicle, indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
     }
 
     public static Veiculo Deserialize(string json)

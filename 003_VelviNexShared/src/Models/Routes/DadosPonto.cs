@@ -7,7 +7,7 @@ namespace VelviNex.Shared.Models.Routes
     {
         public string Codigo { get; set; } = "";
         public Lado Lado { get; set; } = Lado.Direita;
-        public TipoAbrigo TipoAbrigo { get; set; } = TipoAbrigo.Abrigo;
+        public TipoAbrigo TipoAbrigo { get; set; } = TipoAbrigo.AbrigoSimples;
         public bool TemAssento { get; set; } = true;
     }
 }

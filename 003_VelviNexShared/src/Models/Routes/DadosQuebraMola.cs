@@ -5,7 +5,7 @@ namespace VelviNex.Shared.Models.Routes
         /// <summary>
         /// Speed bump size, small unless set, plus its length in metres.
         /// </summary>
-        public TamanhoEstrutura Tamanho { get; set; } = TamanhoEstrutura.Pequena;
+        public TamanhoEstrutura Tamanho { get; set; } = TamanhoEstrutura.Pequeno;
         public double ComprimentoM { get; set; }
     }
 }
