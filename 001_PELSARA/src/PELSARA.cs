@@ -755,9 +755,10 @@ namespace PELSARA
             Direction = direction;
         }
 
-        public void AddSound(string filename, bool loop = false)
+        public SoundInstance AddSound(string filename, bool loop = false)
         {
             FMOD.Sound soundRef;
+            SoundInstance added = null;
             // Lock order is always this source's lock first, then the global one; PELSARA paths
             // never take a source lock while holding the global lock and then call back, which
             // avoids deadlock.
@@ -787,9 +788,10 @@ namespace PELSARA
                     channel.setPaused(false);
 
                     // guarda referência
-                    sounds[filename] = new SoundInstance(channel);
+                    added = sounds[filename] = new SoundInstance(channel);
                 });
             }
+            return added;
         }
 
         public void SetPitch(string soundName, float pitch)

@@ -133,7 +133,6 @@ namespace FMOD
         public readonly List<IntPtr> Sounds = new List<IntPtr>();
         public readonly List<IntPtr> Channels = new List<IntPtr>();
         public readonly Stopwatch Clock = Stopwatch.StartNew();
-        public double LastUpdateMs;
     }
 
     internal sealed class SoundState
@@ -161,6 +160,8 @@ namespace FMOD
         public float ConeInsideAngle = 360f, ConeOutsideAngle = 360f, ConeOutsideVolume = 1f;
         public float MinDistance = 1f, MaxDistance = 10000f;
         public double PositionMs;
+        /// <summary>Clock time up to which this channel's play time is counted.</summary>
+        public double CountedUntilMs;
     }
 
     public struct System
@@ -201,7 +202,6 @@ namespace FMOD
             s.MaxChannels = maxchannels;
             s.Flags = flags;
             s.Master = Handles.Add(new ChannelGroupState());
-            s.LastUpdateMs = s.Clock.Elapsed.TotalMilliseconds;
             s.Initialized = true;
             return RESULT.OK;
         }
@@ -296,6 +296,7 @@ namespace FMOD
                 Sound = sound.handle,
                 Group = group,
                 Paused = paused,
+                CountedUntilMs = s.Clock.Elapsed.TotalMilliseconds,
                 Mode = (snd.Mode & MODE.LOOP_NORMAL) != 0 ? MODE.LOOP_NORMAL : MODE.LOOP_OFF
             };
             var ch = Handles.Add(state);
@@ -311,13 +312,13 @@ namespace FMOD
             if (!s.Initialized) return RESULT.ERR_UNINITIALIZED;
 
             double now = s.Clock.Elapsed.TotalMilliseconds;
-            double elapsed = now - s.LastUpdateMs;
-            s.LastUpdateMs = now;
-
             foreach (var ch in s.Channels.ToArray())
             {
                 var c = Handles.Get<ChannelState>(ch);
-                if (c == null || c.Paused || c.Group.Paused) continue;
+                if (c == null) continue;
+                double elapsed = now - c.CountedUntilMs;
+                c.CountedUntilMs = now;
+                if (c.Paused || c.Group.Paused) continue;
 
                 c.PositionMs += elapsed * c.Pitch;
                 var snd = Handles.Get<SoundState>(c.Sound);
