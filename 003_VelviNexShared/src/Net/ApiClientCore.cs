@@ -550,7 +550,9 @@ namespace VelviNex.Shared.Net
 
             try
             {
-                var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(body)
+                // Dates stay the text the server sent (ISO), not a DateTime later printed in the
+                // current culture.
+                var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })
                           ?? new Dictionary<string, object>(StringComparer.Ordinal);
 
                 NormalizeResponse(obj);
