@@ -219,6 +219,8 @@ namespace Wforms
                 RichTextBox r => r.Text,
                 FlowLayoutPanel flp when string.Equals(flp.Tag as string, "Wf.Radio", StringComparison.Ordinal)
                     => flp.Controls.OfType<RadioButton>().FirstOrDefault(r => r.Checked)?.Text,
+                FlowLayoutPanel flp when string.Equals(flp.Tag as string, "Wf.Radio.Values", StringComparison.Ordinal)
+                    => flp.Controls.OfType<RadioButton>().FirstOrDefault(r => r.Checked)?.Tag,
                 DataGridView dg => dg.DataSource,
                 _ => typeof(T).IsAssignableFrom(c.GetType()) ? c : c.Text
             };
@@ -791,9 +793,10 @@ namespace Wforms
                 {
                     // The previous menu is disposed before the new one is built, so only one menu
                     // strip is ever attached.
-                    try { _form.Controls.Remove(Ctx.Menu); Ctx.Menu.Dispose(); } catch { }
+                    // Mono's MainMenuStrip setter clears the field and then throws on null, so
+                    // that assignment sits inside the try.
+                    try { _form.Controls.Remove(Ctx.Menu); Ctx.Menu.Dispose(); _form.MainMenuStrip = null; } catch { }
                     Ctx.Menu = null;
-                    _form.MainMenuStrip = null;
                 }
                 var ms = new MenuStrip { Dock = DockStyle.Top };
                 foreach (var (title, items) in menus)
@@ -1294,9 +1297,8 @@ namespace Wforms
                     // remove menu do contexto, se houver
                     if (Ctx.Menu != null)
                     {
-                        try { _form.Controls.Remove(Ctx.Menu); Ctx.Menu.Dispose(); } catch { }
+                        try { _form.Controls.Remove(Ctx.Menu); Ctx.Menu.Dispose(); _form.MainMenuStrip = null; } catch { }
                         Ctx.Menu = null;
-                        _form.MainMenuStrip = null;
                     }
                     // remove status bar do contexto, se houver
                     if (Ctx.StatusBar != null)
