@@ -831,10 +831,10 @@ namespace Wforms
                 }
                 _form.MainMenuStrip = ms;
                 _form.Controls.Add(ms);
-                // The menu is brought to the front and the host sent to the back so the docked
-                // Fill host does not cover it.
+                // Docking runs from the back of the z-order to the front, so the Fill host is
+                // brought to the front after the menu: it is docked last and does not cover it.
                 ms.BringToFront();
-                try { EnsureContentHost().SendToBack(); } catch { }
+                try { EnsureContentHost().BringToFront(); } catch { }
                 Ctx.Menu = ms; // use NEW ctx.Menu
             });
         }
@@ -884,7 +884,7 @@ namespace Wforms
             s.Dock = DockStyle.Bottom;
             _form.Controls.Add(s);
             s.BringToFront();
-            try { EnsureContentHost().SendToBack(); } catch { }
+            try { EnsureContentHost().BringToFront(); } catch { }
             Ctx.StatusBar = s; // use NEW ctx.StatusBar
         });
 
@@ -1346,14 +1346,14 @@ namespace Wforms
                     // screen from being built.
                     try { cfg?.Invoke(_form); } catch { }
 
-                    // manter a ordem de empilhamento (topo -> fundo): menu, conteúdo, status
-                    // Host fica DockStyle.Fill; menu/status ficam anexados ao Form e ordenados por SendToBack/BringToFront
+                    // Host fica DockStyle.Fill; menu/status ficam anexados ao Form
                     try
                     {
-                        // The host is sent to the back so the docked menu and status strips are
-                        // laid out first and the Fill host takes only the space left between them.
+                        // The host is brought to the front so the docked menu and status strips
+                        // are laid out first and the Fill host takes only the space left between
+                        // them.
                         host.Dock = DockStyle.Fill;
-                        host.SendToBack();
+                        host.BringToFront();
                         if (Ctx.Menu != null) Ctx.Menu.BringToFront();
                         if (Ctx.StatusBar != null) Ctx.StatusBar.BringToFront();
                     }
@@ -1469,9 +1469,9 @@ namespace Wforms
             }
             var host = new Panel { Name = "__wf_content_host", Dock = DockStyle.Fill, AutoScroll = true };
             _form.Controls.Add(host);
-            // Sending the host to the back of the z-order makes the docking engine place it last,
+            // Bringing the host to the front of the z-order makes the docking engine place it last,
             // so it fills what menu and status leave free.
-            host.SendToBack(); // fica atrás dos chrome strips (menu/status)
+            host.BringToFront();
             Ctx.ContentHost = host;
             return host;
         }

@@ -216,6 +216,9 @@ public class WfTests
             Assert.Equal(new[] { "Linha 1", "Online" }, labels.Select(l => l.Text));
             Assert.Equal(Color.Red, labels[0].ForeColor);
             Assert.NotEqual(Color.Red, labels[1].ForeColor);
+
+            var host = form.Controls.OfType<Panel>().Single(p => p.Name == "__wf_content_host");
+            Assert.Equal((menu.Bottom, form.Controls.OfType<StatusStrip>().Single().Top), (host.Top, host.Bottom));
         });
     }
 
