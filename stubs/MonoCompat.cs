@@ -1,5 +1,6 @@
 // Stand-in for six .NET members that Mono's class library (what net48 runs on here) lacks.
 // Compiled into the net48 projects only; C# 14 extension blocks add the static members too.
+#nullable enable
 using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
