@@ -83,19 +83,19 @@ public class ApiClientCoreTests : IClassFixture<ServerFixture>
     [Fact]
     public async Task An_expired_token_is_refreshed_once_and_the_call_retried()
     {
-        using var shortLived = new ServerFixture(TimeSpan.FromSeconds(1));
+        using var shortLived = new ServerFixture(TimeSpan.FromSeconds(2));
         var (api, email) = await shortLived.SignedInAsync();
         using var _ = api;
         int refreshes = 0;
         api.OnTokensRefreshed += (_, _) => refreshes++;
         var firstRefresh = api.CurrentRefreshToken;
 
-        await Task.Delay(1100);
+        await Task.Delay(2100);
         var me = await api.MeAsync();
         Assert.Equal((true, email, 1), ((bool)me["success"], me["email"], refreshes));
         Assert.NotEqual(firstRefresh, api.CurrentRefreshToken);
 
-        // Every token of a 1 s server is near expiry, so this always renews.
+        // Every token of a 2 s server is near expiry, so this always renews.
         await api.EnsureAccessTokenFreshAsync();
         Assert.Equal(2, refreshes);
     }
