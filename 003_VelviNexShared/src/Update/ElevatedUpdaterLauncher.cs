@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace VelviNex.Shared.Update;
 
@@ -29,12 +32,21 @@ public static class ElevatedUpdaterLauncher
 
         File.WriteAllText(scriptPath, scriptContent);
 
+        // The elevated PowerShell reads the script once, checks those bytes against the hash of the
+        // text written here and runs only them, so a script replaced in the temp folder before the
+        // start is refused instead of run.
+        string scriptHash;
+        using (var sha = SHA256.Create())
+            scriptHash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(scriptContent)));
+
         var pidStr = currentProcessId.ToString(CultureInfo.InvariantCulture);
-        var args = $"-ExecutionPolicy Bypass -NoProfile -File \"{scriptPath}\" " +
+        var args = $"-ExecutionPolicy Bypass -NoProfile -Command \"$b = [IO.File]::ReadAllBytes({Quote(scriptPath)}); " +
+                   $"if ([BitConverter]::ToString([Security.Cryptography.SHA256]::Create().ComputeHash($b)) -ne '{scriptHash}') {{ exit 1 }}; " +
+                   "& ([ScriptBlock]::Create([Text.Encoding]::UTF8.GetString($b))) " +
                    $"-ProcessId {pidStr} " +
-                   $"-ZipPath \"{localZipPath}\" " +
-                   $"-InstallDir \"{appDir}\" " +
-                   $"-ExePath \"{exePath}\"";
+                   $"-ZipPath {Quote(localZipPath)} " +
+                   $"-InstallDir {Quote(appDir)} " +
+                   $"-ExePath {Quote(exePath)}\"";
 
         Process.Start(new ProcessStartInfo
         {
@@ -47,4 +59,10 @@ public static class ElevatedUpdaterLauncher
 
         Environment.Exit(0);
     }
+
+    /// <summary>
+    /// A PowerShell single-quoted literal; PowerShell also takes the typographic single quotes as
+    /// quotes, so every kind is doubled.
+    /// </summary>
+    private static string Quote(string value) => "'" + Regex.Replace(value, "['\u2018-\u201B]", "$0$0") + "'";
 }

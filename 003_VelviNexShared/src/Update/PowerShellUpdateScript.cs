@@ -47,9 +47,9 @@ public static class PowerShellUpdateScript
               Expand-Archive -Path $ZipPath -DestinationPath $InstallDir -Force
             }
             catch {
-              Write-Error 'Failed to extract files. The application may be in use or access was denied.'
+              Write-Error 'Failed to extract files. The application may be in use or access was denied.' -ErrorAction Continue
               Read-Host 'Press Enter to exit...'
-              exit
+              exit 1
             }
 
             Remove-Item -Path $ZipPath -Force -ErrorAction SilentlyContinue

@@ -111,9 +111,11 @@ public class AppUpdateTests : IClassFixture<ServerFixture>
         var script = Path.Combine(Path.GetDirectoryName(zip)!, "apply.ps1");
         File.WriteAllText(script, PowerShellUpdateScript.BuildApplyZipScript());
         var psi = new ProcessStartInfo("pwsh") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { "-NoProfile", "-NonInteractive", "-File", script, "-ProcessId", int.MaxValue.ToString(), "-ZipPath", zip, "-InstallDir", installDir, "-ExePath", "/bin/true" })
+        foreach (var arg in new[] { "-NoProfile", "-File", script, "-ProcessId", int.MaxValue.ToString(), "-ZipPath", zip, "-InstallDir", installDir, "-ExePath", "/bin/true" })
             psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi)!;
+        // One Enter answers the pause that a failed extraction waits in.
+        process.StandardInput.WriteLine();
         process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
@@ -147,7 +149,7 @@ public class AppUpdateTests : IClassFixture<ServerFixture>
         }
         run = RunApplyScript(evil, install);
         Assert.NotEqual(0, run.ExitCode);
-        Assert.True(run.Output.Contains("Failed to extract files"), run.Output);
+        Assert.True(run.Output.Contains("Failed to extract files") && run.Output.Contains("Press Enter to exit"), run.Output);
         Assert.False(File.Exists(Path.Combine(install, "fine.txt")) || File.Exists(Path.Combine(dir, "escaped.txt")));
         Assert.True(File.Exists(evil));
     }
