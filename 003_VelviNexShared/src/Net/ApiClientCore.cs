@@ -32,6 +32,11 @@ namespace VelviNex.Shared.Net
 
         private string? _accessToken;
         private string? _refreshToken;
+        /// <summary>
+        /// The Bearer header that BearerHandler puts on each request of the JSON and download
+        /// clients as it is sent; null when signed out.
+        /// </summary>
+        private AuthenticationHeaderValue? _authHeader;
         private bool _headersInitialized;
         private bool _disposed;
         /// <summary>
@@ -50,7 +55,7 @@ namespace VelviNex.Shared.Net
         {
             _options = options ?? throw new ArgumentNullException(nameof(options));
 
-            _httpJson = new HttpClient
+            _httpJson = new HttpClient(new BearerHandler(this, new HttpClientHandler()))
             {
                 Timeout = _options.JsonTimeout
             };
@@ -60,10 +65,10 @@ namespace VelviNex.Shared.Net
                 Timeout = _options.RefreshTimeout
             };
 
-            _httpDownload = new HttpClient(new SocketsHttpHandler
+            _httpDownload = new HttpClient(new BearerHandler(this, new SocketsHttpHandler
             {
                 AutomaticDecompression = System.Net.DecompressionMethods.All
-            })
+            }))
             {
                 // Downloads may run for any length of time; cancellation is left to the caller.
                 Timeout = System.Threading.Timeout.InfiniteTimeSpan
@@ -106,8 +111,7 @@ namespace VelviNex.Shared.Net
         {
             _accessToken = null;
             _refreshToken = null;
-            _httpJson.DefaultRequestHeaders.Authorization = null;
-            _httpDownload.DefaultRequestHeaders.Authorization = null;
+            _authHeader = null;
         }
 
         public async Task<Dictionary<string, object>> LoginAsync(string email, string password)
@@ -431,16 +435,14 @@ namespace VelviNex.Shared.Net
         {
             if (string.IsNullOrWhiteSpace(_accessToken))
             {
-                _httpJson.DefaultRequestHeaders.Authorization = null;
-                _httpDownload.DefaultRequestHeaders.Authorization = null;
+                _authHeader = null;
                 return;
             }
 
-            // Both clients get the same header object so JSON calls and downloads always use the
-            // same token.
-            var authHeader = new AuthenticationHeaderValue("Bearer", _accessToken);
-            _httpJson.DefaultRequestHeaders.Authorization = authHeader;
-            _httpDownload.DefaultRequestHeaders.Authorization = authHeader;
+            // Both clients send the same header object so JSON calls and downloads always use the
+            // same token. It is put on each request rather than on the clients' default headers,
+            // which concurrent requests copy while they are sent.
+            _authHeader = new AuthenticationHeaderValue("Bearer", _accessToken);
         }
 
         private void EnsureDefaultHeaders()
@@ -674,6 +676,23 @@ namespace VelviNex.Shared.Net
                 ApplyJwt();
                 EnsureDefaultHeaders();
                 return _httpDownload;
+            }
+        }
+
+        /// <summary>
+        /// Adds the session's current Bearer header to each request it sends, unless the request
+        /// already carries one.
+        /// </summary>
+        private sealed class BearerHandler : DelegatingHandler
+        {
+            private readonly ApiClientCore _owner;
+
+            public BearerHandler(ApiClientCore owner, HttpMessageHandler inner) : base(inner) => _owner = owner;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                request.Headers.Authorization ??= _owner._authHeader;
+                return base.SendAsync(request, cancellationToken);
             }
         }
     }

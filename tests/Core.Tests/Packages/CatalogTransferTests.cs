@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Core.Tests.Net;
 using Newtonsoft.Json.Linq;
 using VelviNex.Shared.Net;
@@ -79,6 +82,35 @@ public class CatalogTransferTests : IClassFixture<ServerFixture>
 
         var missing = await transfer.UploadFileAsync("/upload/routes", Path.Combine(_dir, "none.zip"), "none.zip", "application/zip");
         Assert.Equal((false, "invalid_response"), ((bool)missing["success"], missing["message"]));
+    }
+
+    [Fact]
+    public async Task An_upload_key_goes_with_that_upload_only()
+    {
+        // A server of the test's own answers each request with the key it carried.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(new JObject { ["key"] = ctx.Request.Headers["X-Idempotency-Key"] ?? "none" }.ToString()));
+                ctx.Response.Close();
+            }
+        });
+        using var api = _f.Client(baseUrl: url);
+        var transfer = new ApiTransferClient(api, () => new ApiClientStrings());
+        var zip = PackageZip.Route(Path.Combine(_dir, "keyed.zip"), "keyed", "x");
+
+        Assert.Equal("key-1", (await transfer.UploadFileAsync("/upload/routes", zip, "keyed.zip", "application/zip", "key-1"))["key"]);
+        var later = await api.GetBytesAsync("/download/routes/keyed.zip");
+        Assert.Equal("none", (string?)JObject.Parse(Encoding.UTF8.GetString(later.data!))["key"]);
     }
 
     [Fact]

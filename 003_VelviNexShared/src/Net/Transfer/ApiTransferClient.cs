@@ -54,13 +54,13 @@ namespace VelviNex.Shared.Net.Transfer
                 await using var contentDisposal = content.ConfigureAwait(false);
 
                 using var form = new MultipartFormDataContent();
+                using var req = new HttpRequestMessage(HttpMethod.Post, fullUrl) { Content = form };
 
-                // The key is set on the shared client's default headers, so it is removed first;
-                // otherwise a key from an earlier call would ride along on this request.
-                http.DefaultRequestHeaders.Remove("X-Idempotency-Key");
+                // The key is set on this request only, not on the shared client's default headers,
+                // so it never rides along on another upload or a later download.
                 if (!string.IsNullOrWhiteSpace(idempotencyKey))
                 {
-                    http.DefaultRequestHeaders.Add("X-Idempotency-Key", idempotencyKey);
+                    req.Headers.Add("X-Idempotency-Key", idempotencyKey);
                 }
 
                 // The length comes from the open file, so the request declares a fixed size and
@@ -75,7 +75,7 @@ namespace VelviNex.Shared.Net.Transfer
                 fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
                 form.Add(fileContent, "file", remoteFileName);
 
-                using var resp = await http.PostAsync(fullUrl, form, ct).ConfigureAwait(false);
+                using var resp = await http.SendAsync(req, ct).ConfigureAwait(false);
                 var body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
                 var obj = ParseJson(resp, body);
 
