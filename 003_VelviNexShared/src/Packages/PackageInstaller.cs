@@ -74,9 +74,15 @@ public static class PackageInstaller
                 }
             }
 
-            // If this move throws, the old content is only left in the backup folder, and the
-            // finally block then deletes that backup.
-            Directory.Move(staging, finalFolder);
+            // If this move throws, the old content is moved back from the backup folder before
+            // the error goes on, rather than left there for the finally block to delete.
+            try { Directory.Move(staging, finalFolder); }
+            catch
+            {
+                if (Directory.Exists(backup) && !Directory.Exists(finalFolder))
+                    Directory.Move(backup, finalFolder);
+                throw;
+            }
             TryDeleteDirectory(backup);
 
             return new PackageInstallResult(
