@@ -120,6 +120,12 @@ namespace VelviNex.Shared.Normalization
             sons.Buzina ??= "";
             sons.PortaAbrir ??= "";
             sons.PortaFechar ??= "";
+            sons.ChaveIgnicaoLigada ??= "";
+            sons.ChaveIgnicaoDesligada ??= "";
+            sons.FreioMotor ??= "";
+            sons.FreioMotorExt ??= "";
+            sons.PassarMarcha ??= "";
+            sons.PassarMarchaExt ??= "";
         }
 
         /// <summary>
