@@ -164,28 +164,38 @@ namespace PELSARA
 
                 Check(FMOD.Factory.System_Create(out fmodSystem));
 
-                // Ajustes úteis: taxa e buffers
-                Check(fmodSystem.setSoftwareFormat(48000, FMOD.SPEAKERMODE.STEREO, 0));
-                // 1024-sample blocks with 4 buffers; at 48000 Hz that is about 85 ms of mixer
-                // latency.
-                Check(fmodSystem.setDSPBufferSize(1024, 4));
+                // A failed setup call releases the new system again, so a retried Init does not
+                // leave one more system behind.
+                try
+                {
+                    // Ajustes úteis: taxa e buffers
+                    Check(fmodSystem.setSoftwareFormat(48000, FMOD.SPEAKERMODE.STEREO, 0));
+                    // 1024-sample blocks with 4 buffers; at 48000 Hz that is about 85 ms of mixer
+                    // latency.
+                    Check(fmodSystem.setDSPBufferSize(1024, 4));
 
-                // Inicializa com capacidade de canais
-                Check(fmodSystem.init(
-                    128,
-                    FMOD.INITFLAGS._3D_RIGHTHANDED | FMOD.INITFLAGS.VOL0_BECOMES_VIRTUAL,
-                    IntPtr.Zero
-                ));
+                    // Inicializa com capacidade de canais
+                    Check(fmodSystem.init(
+                        128,
+                        FMOD.INITFLAGS._3D_RIGHTHANDED | FMOD.INITFLAGS.VOL0_BECOMES_VIRTUAL,
+                        IntPtr.Zero
+                    ));
 
-                Check(fmodSystem.getMasterChannelGroup(out masterGroup));
+                    Check(fmodSystem.getMasterChannelGroup(out masterGroup));
 
-                // 3D settings mínimas
-                Check(fmodSystem.set3DSettings(1.0f, 1.0f, 1.0f));
+                    // 3D settings mínimas
+                    Check(fmodSystem.set3DSettings(1.0f, 1.0f, 1.0f));
 
-                listenerPos = position;
-                listenerVel = velocity;
-                listenerForward = NormalizeSafe(forward);
-                UpdateListenerLocked();
+                    listenerPos = position;
+                    listenerVel = velocity;
+                    listenerForward = NormalizeSafe(forward);
+                    UpdateListenerLocked();
+                }
+                catch
+                {
+                    fmodSystem.release();
+                    throw;
+                }
 
                 // The flag is set last, so if any setup call throws, the engine stays
                 // uninitialized.
@@ -759,38 +769,41 @@ namespace PELSARA
         {
             FMOD.Sound soundRef;
             SoundInstance added = null;
-            // Lock order is always this source's lock first, then the global one; PELSARA paths
-            // never take a source lock while holding the global lock and then call back, which
-            // avoids deadlock.
-            lock (_lock)
+            // Lock order is always the global lock first, then this source's lock, as in the
+            // PELSARA paths that pause, resume or stop every source under the global lock; the
+            // other order would deadlock against them.
+            PELSARA.WithFmodLock(() =>
             {
-                soundRef = PELSARA.Load3DSound(filename);
-
-                // play e ligação FMOD seguros
-                PELSARA.WithFmodLock(() =>
+                lock (_lock)
                 {
-                    PELSARA.Check(PELSARA.fmodSystem.playSound(soundRef, PELSARA.masterGroup, true, out FMOD.Channel channel));
-                    if (!channel.hasHandle()) return;
+                    soundRef = PELSARA.Load3DSound(filename);
 
-                    PELSARA.Check(channel.setMode(loop ? FMOD.MODE.LOOP_NORMAL : FMOD.MODE.LOOP_OFF));
+                    // play e ligação FMOD seguros
+                    PELSARA.WithFmodLock(() =>
+                    {
+                        PELSARA.Check(PELSARA.fmodSystem.playSound(soundRef, PELSARA.masterGroup, true, out FMOD.Channel channel));
+                        if (!channel.hasHandle()) return;
 
-                    var pos = Position;
-                    var vel = Velocity;
-                    PELSARA.Check(channel.set3DAttributes(ref pos, ref vel));
+                        PELSARA.Check(channel.setMode(loop ? FMOD.MODE.LOOP_NORMAL : FMOD.MODE.LOOP_OFF));
 
-                    var dir = Direction;
-                    PELSARA.Check(channel.set3DConeOrientation(ref dir));
-                    // Cone angles of 360° make the sound omnidirectional, so the orientation has
-                    // no audible effect for now.
-                    PELSARA.Check(channel.set3DConeSettings(360.0f, 360.0f, 1.0f));
+                        var pos = Position;
+                        var vel = Velocity;
+                        PELSARA.Check(channel.set3DAttributes(ref pos, ref vel));
 
-                    channel.setVolume(0f);
-                    channel.setPaused(false);
+                        var dir = Direction;
+                        PELSARA.Check(channel.set3DConeOrientation(ref dir));
+                        // Cone angles of 360° make the sound omnidirectional, so the orientation has
+                        // no audible effect for now.
+                        PELSARA.Check(channel.set3DConeSettings(360.0f, 360.0f, 1.0f));
 
-                    // guarda referência
-                    added = sounds[filename] = new SoundInstance(channel);
-                });
-            }
+                        channel.setVolume(0f);
+                        channel.setPaused(false);
+
+                        // guarda referência
+                        added = sounds[filename] = new SoundInstance(channel);
+                    });
+                }
+            });
             return added;
         }
 
@@ -911,7 +924,7 @@ namespace PELSARA
                     snapshot.Add((kv.Key, kv.Value));
             }
 
-            List<string> finishedKeys = null;
+            List<(string key, SoundInstance inst)> finished = null;
 
             for (int i = 0; i < snapshot.Count; i++)
             {
@@ -924,7 +937,7 @@ namespace PELSARA
                     // Evita crash de handler do usuário
                     try { inst.InvokeFinishedSafe(); } catch { }
 
-                    (finishedKeys ??= new List<string>()).Add(key);
+                    (finished ??= new List<(string, SoundInstance)>()).Add((key, inst));
                     continue;
                 }
 
@@ -948,14 +961,15 @@ namespace PELSARA
                 });
             }
 
-            if (finishedKeys == null) return;
+            if (finished == null) return;
 
-            // Keys are removed afterwards under the lock; a sound added under the same key in the
-            // meantime is also removed.
+            // Keys are removed afterwards under the lock, and only while they still hold the
+            // finished instance; a sound added under the same key in the meantime stays.
             lock (_lock)
             {
-                for (int i = 0; i < finishedKeys.Count; i++)
-                    sounds.Remove(finishedKeys[i]);
+                for (int i = 0; i < finished.Count; i++)
+                    if (sounds.TryGetValue(finished[i].key, out var current) && current == finished[i].inst)
+                        sounds.Remove(finished[i].key);
             }
         }
     }
