@@ -17,6 +17,11 @@ internal sealed class AppUpdateProgressForm : Form
     private readonly AppUpdateDialogStrings _strings;
 
     private readonly CancellationTokenSource _cts = new();
+    /// <summary>
+    /// Set just before the form closes itself, once the download has stopped; until then a close by
+    /// the user is turned into a cancel.
+    /// </summary>
+    private bool _downloadStopped;
 
     private ProgressBar _progressBar = null!;
     private Label _statusLabel = null!;
@@ -38,6 +43,15 @@ internal sealed class AppUpdateProgressForm : Form
         // The download starts on Load so the dialog is visible before progress callbacks arrive;
         // async void handler, so StartDownload catches its own cancellation.
         Load += async (_, _) => await StartDownload();
+
+        // Alt+F4 closes the form even without a control box; while the download runs, that close
+        // acts as the Cancel button, so the form stays until the download has stopped.
+        FormClosing += (_, e) =>
+        {
+            if (e.CloseReason != CloseReason.UserClosing || _downloadStopped) return;
+            e.Cancel = true;
+            _cancelBtn.PerformClick();
+        };
     }
 
     private void InitializeComponent()
@@ -131,6 +145,7 @@ internal sealed class AppUpdateProgressForm : Form
                 // and closes silently without an error box.
                 if (string.Equals(result.Message, "cancelled", StringComparison.OrdinalIgnoreCase))
                 {
+                    _downloadStopped = true;
                     DialogResult = DialogResult.Cancel;
                     Close();
                     return;
@@ -143,6 +158,7 @@ internal sealed class AppUpdateProgressForm : Form
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
 
+                _downloadStopped = true;
                 DialogResult = DialogResult.Cancel;
                 Close();
                 return;
@@ -154,11 +170,13 @@ internal sealed class AppUpdateProgressForm : Form
             // OperationCanceledException, which closes the form with Cancel.
             await Task.Delay(800, _cts.Token).ConfigureAwait(true);
 
+            _downloadStopped = true;
             DialogResult = DialogResult.OK;
             Close();
         }
         catch (OperationCanceledException)
         {
+            _downloadStopped = true;
             DialogResult = DialogResult.Cancel;
             Close();
         }

@@ -32,7 +32,7 @@ public sealed class CheckAndApplyTests : IDisposable
 
     private bool CheckAndApply(string current = "1.0.0") => AppUpdateRunner.CheckAndApply(new AppUpdateRunnerOptions
     {
-        CoreOptions = new AppUpdateOptions { AppName = "demo", ApiBaseUrlFactory = () => _server.BaseUrl, CurrentVersion = current },
+        CoreOptions = new AppUpdateOptions { AppName = "demo", ApiBaseUrlFactory = () => _server.BaseUrl, CurrentVersion = current, MaxDownloadAttempts = 2 },
         DialogStrings = new AppUpdateDialogStrings(),
         ErrorLogger = (ex, where) => _logged.Add(where + ": " + ex.GetType().Name)
     });
@@ -75,6 +75,29 @@ public sealed class CheckAndApplyTests : IDisposable
     {
         using var watcher = new FormWatcher(_ => DialogResult.Yes, form => form.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick());
         Assert.False(CheckAndApply());
+        Assert.Single(watcher.Boxes);
+    }
+
+    [Fact]
+    public void Closing_the_dialog_during_the_download_cancels_it()
+    {
+        // The zip is away while the dialog opens, so the download waits 2 s to retry; the dialog is
+        // closed meanwhile and the zip put back, which a download left running would then fetch.
+        var before = Directory.GetFiles(Path.GetTempPath(), "velvinex_update_*.zip");
+        using var watcher = new FormWatcher(title =>
+        {
+            if (title == "Update available")
+                File.Move(_zip, _zip + ".away");
+            return DialogResult.Yes;
+        }, form =>
+        {
+            form.Close();
+            File.Move(_zip + ".away", _zip);
+        });
+
+        Assert.False(CheckAndApply());
+        System.Threading.Thread.Sleep(3000);
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "velvinex_update_*.zip").Except(before));
         Assert.Single(watcher.Boxes);
     }
 
