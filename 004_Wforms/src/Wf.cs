@@ -40,19 +40,22 @@ namespace Wforms
         private static T Add<T>(T c, Action<T>? setup = null, string? name = null) where T : Control
         {
             // setup runs before the defaults below, so a width or AutoSize set by the caller is
-            // seen and kept.
+            // seen and kept: a width that setup changed from the control's own one was set
+            // explicitly.
+            var ownWidth = c.Width;
             setup?.Invoke(c);
+            var widthSet = c.Width != ownWidth;
             
             // Apply sensible defaults only when the control doesn't specify size
             // and only for controls commonly composed into vertical stacks.
             switch (c)
             {
-                // A width of 0 counts as "not set"; any other width, including the control's own
-                // default, is left alone.
-                case TextBox t when t.Width == 0:
+                // A width that setup left as the control's own counts as "not set"; any width the
+                // caller gave is left alone.
+                case TextBox t when !widthSet:
                     t.Width = DefaultWidth;
                     break;
-                case ComboBox cb when cb.Width == 0:
+                case ComboBox cb when !widthSet:
                     cb.Width = DefaultWidth;
                     break;
                 case Button b when !b.AutoSize:
@@ -99,8 +102,8 @@ namespace Wforms
                             // compute available width within panel padding and ensure at least DefaultWidth
                             var avail = panel.ClientSize.Width - (panel.Padding.Left + panel.Padding.Right) - (c.Margin.Left + c.Margin.Right);
                             // Only enforce DefaultWidth when user didn't request a specific size
-                            // (c.Width == 0 indicates no explicit width was set)
-                            if (avail > 0 && c.Width < avail && c.Width <= DefaultWidth)
+                            // (widthSet tells that setup gave an explicit width)
+                            if (avail > 0 && c.Width < avail && c.Width <= DefaultWidth && !widthSet)
                                 c.Width = avail; // ignore smaller defaults so controls grow
                             // if avail <= 0 (rare during construction), leave as is
                         }
@@ -288,12 +291,17 @@ namespace Wforms
                 case RichTextBox r:
                     r.Text = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     break;
-                // Only groups made by the string overload of radio() match here; a text not among
+                // Groups made by the string overload of radio() match by text; a text not among
                 // the options clears every button.
                 case FlowLayoutPanel flp when string.Equals(flp.Tag as string, "Wf.Radio", StringComparison.Ordinal):
                     var txt = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     foreach (var rb in flp.Controls.OfType<RadioButton>())
                         rb.Checked = string.Equals(rb.Text, txt, StringComparison.Ordinal);
+                    break;
+                // Value-tagged groups match by value, as radio<T>() checks its selected value.
+                case FlowLayoutPanel flp when string.Equals(flp.Tag as string, "Wf.Radio.Values", StringComparison.Ordinal):
+                    foreach (var rb in flp.Controls.OfType<RadioButton>())
+                        rb.Checked = object.Equals(rb.Tag, value);
                     break;
                 case DataGridView dg:
                     dg.DataSource = value;
@@ -1589,24 +1597,31 @@ namespace Wforms
                 _form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             }
 
-            cfg?.Invoke(_form);
-            build();
-
-            // Show dialog with proper parent
             DialogResult result;
-            // The previous context's form becomes the owner so the dialog stays in front of the
-            // window that opened it.
-            if (previousContext?.Form != null)
+            try
             {
-                result = _form.ShowDialog(previousContext.Form);
-            }
-            else
-            {
-                result = _form.ShowDialog();
-            }
+                cfg?.Invoke(_form);
+                build();
 
-            // Restore previous context (or null if dialog created first context)
-            _currentContext.Value = previousContext;
+                // Show dialog with proper parent
+                // The previous context's form becomes the owner so the dialog stays in front of the
+                // window that opened it.
+                if (previousContext?.Form != null)
+                {
+                    result = _form.ShowDialog(previousContext.Form);
+                }
+                else
+                {
+                    result = _form.ShowDialog();
+                }
+            }
+            finally
+            {
+                // The closed dialog's form is disposed, and the previous context (or null if the
+                // dialog created the first context) is restored, also when cfg or build throws.
+                _form.Dispose();
+                _currentContext.Value = previousContext;
+            }
             return result;
         }
 
@@ -1643,6 +1658,7 @@ namespace Wforms
                     build();
 
                     result = _form.ShowDialog();
+                    _form.Dispose();
                 }
                 catch (Exception ex)
                 {

@@ -56,13 +56,14 @@ public class WfTests
         modal.Shown += (s, e) => modal.Close();
         var linhas = new[] { new Linha { Nome = "L1" }, new Linha { Nome = "L2" } };
         ComboBox? cmb = null;
-        TextBox? nome = null, t = null;
+        TextBox? nome = null, t = null, narrow = null;
 
         WfWindow.Show(() =>
         {
             Wf.label("Rótulo");
             Wf.AddNamedLabel("Nomeado", "lbl");
             t = Wf.AddTextBox("t");
+            narrow = Wf.textbox("narrow", x => x.Width = 120);
             nome = Wf.field("Nome", "nome");
             Wf.AddCheckBox("Ativo", true, "chk");
             cmb = Wf.combo(new[] { "Ônibus", "A\u251c\u00ba\u251c\u00fao" }, "cmb");
@@ -95,6 +96,7 @@ public class WfTests
             Assert.Equal((new Size(10, 10), new Size(4, 4)), (Wf.Get<PictureBox>("img")!.Size, Wf.Get<PictureBox>("img")!.Image.Size));
             Assert.Equal(("Nome", ""), (nome!.Parent.Controls[0].Text, Wf.Get<string>("nome")));
             Assert.Equal("", Wf.Get<string>("t"));
+            Assert.Equal(120, narrow!.Width);
 
             Find<Button>(form, b => b.Text == "Ação").PerformClick();
             Find<Button>(form, b => b.Text == "Assíncrono").PerformClick();
@@ -122,6 +124,7 @@ public class WfTests
                 Wf.slider(0, 10, 0, "s");
                 Wf.rich(name: "r");
                 Wf.radio(new[] { "um", "dois" }, "rad");
+                Wf.radio(new[] { ("Um", 1), ("Dois", 2) }, "radv", 1);
                 Wf.grid("g");
                 Wf.label("x", "lbl");
             }, form =>
@@ -134,6 +137,7 @@ public class WfTests
                 Wf.Set("s", "7");
                 Wf.Set("r", 3.25);
                 Wf.Set("rad", "dois");
+                Wf.Set("radv", 2);
                 var rows = new List<Linha> { new Linha { Nome = "L1" } };
                 Wf.Set("g", rows);
                 Wf.Set("lbl", 2.5);
@@ -142,6 +146,7 @@ public class WfTests
                 Assert.Equal((1.5, true, new DateTime(2026, 5, 4), 12.5m), (Wf.Get<double>("t"), Wf.Get<bool>("chk"), Wf.Get<DateTime>("d").Date, Wf.Get<decimal>("n")));
                 Assert.Equal(("B", 7, "3.25", "dois", "2.5"), (Wf.Get<string>("cmb"), Wf.Get<int>("s"), Wf.Get<string>("r"), Wf.Get<string>("rad"), Wf.Get<string>("lbl")));
                 Assert.Same(rows, Wf.Get<List<Linha>>("g"));
+                Assert.Equal(2, Wf.Get<int>("radv"));
 
                 Wf.Set("cmb", "Z");
                 Assert.Equal("B", Wf.Get<string>("cmb"));
@@ -260,6 +265,8 @@ public class WfTests
             });
             Assert.Equal((DialogResult.OK, ""), (dialog, inside));
             Assert.Equal((null, ""), (Wf.Get<string>("dentro"), Wf.Get<string>("fora")));
+            Assert.Throws<InvalidOperationException>(() => Wf.Dialog("Falha", () => throw new InvalidOperationException("falhou")));
+            Assert.Equal("", Wf.Get<string>("fora"));
 
             int mainThread = Thread.CurrentThread.ManagedThreadId, windowThread = 0;
             ApartmentState apartment = ApartmentState.Unknown;
