@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using ContentServer;
 using VelviNex.Shared.Net;
 
@@ -33,6 +35,19 @@ public sealed class ServerFixture : IDisposable
         var email = Guid.NewGuid().ToString("N") + "@example.com";
         await api.RegisterAsync("Ana", email, password, "2000-05-06", acceptedTerms: true);
         return (api, email);
+    }
+
+    /// <summary>A started HttpListener of a test's own, on a free 127.0.0.1 port.</summary>
+    internal static HttpListener Listener(out string url)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        return listener;
     }
 
     public void Dispose() => Server.Dispose();

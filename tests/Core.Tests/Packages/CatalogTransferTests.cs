@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Core.Tests.Net;
 using Newtonsoft.Json.Linq;
@@ -88,13 +86,7 @@ public class CatalogTransferTests : IClassFixture<ServerFixture>
     public async Task An_upload_key_goes_with_that_upload_only()
     {
         // A server of the test's own answers each request with the key it carried.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(url);
-        listener.Start();
+        using var listener = ServerFixture.Listener(out var url);
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)

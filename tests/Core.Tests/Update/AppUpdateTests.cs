@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Core.Tests.Net;
 using VelviNex.Shared.Update;
@@ -73,13 +71,7 @@ public class AppUpdateTests : IClassFixture<ServerFixture>
     public async Task A_dropped_connection_is_retried_from_where_it_stopped()
     {
         // One server of the test's own: the first answer stops half way, the next must ask for the rest.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(url);
-        listener.Start();
+        using var listener = ServerFixture.Listener(out var url);
         string? range = null;
         _ = Task.Run(async () =>
         {
