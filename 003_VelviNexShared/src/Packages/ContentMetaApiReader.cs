@@ -10,16 +10,15 @@ public static class ContentMetaApiReader
     public static ContentMetaApiResult FromDictionary(Dictionary<string, object> json, string invalidMessage, bool allowLegacyAliases = false)
     {
         // A null root or a missing "success" field is a failure carrying invalidMessage.
-        if (json == null || !json.TryGetValue("success", out var fb))
+        if (json == null || !json.TryGetValue("success", out var successValue))
         {
             return new ContentMetaApiResult(false, invalidMessage, new List<ContentMeta>());
         }
 
-        bool f;
         // "success" may come as a bool or as text. Only text that parses as true, in any case,
         // counts; anything else is failure.
-        var formFlag = fb is bool ok ? ok : (bool.TryParse(fb?.ToString() ?? "", out f) && f);
-        if (!formFlag)
+        var success = successValue is bool ok ? ok : (bool.TryParse(successValue?.ToString() ?? "", out var isTrue) && isTrue);
+        if (!success)
         {
             // The server's own message wins. invalidMessage is used only when "message" is absent
             // or null.

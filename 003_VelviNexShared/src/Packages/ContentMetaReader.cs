@@ -17,9 +17,8 @@ public static class ContentMetaReader
             return new ContentMeta();
         }
 
-        string? fn = obj.GetValue("filename", StringComparison.OrdinalIgnoreCase)?.ToString();
-        fn ??= obj.GetValue("fileName", StringComparison.OrdinalIgnoreCase)?.ToString();
-        var filenameRaw = fn;
+        string? filenameRaw = obj.GetValue("filename", StringComparison.OrdinalIgnoreCase)?.ToString();
+        filenameRaw ??= obj.GetValue("fileName", StringComparison.OrdinalIgnoreCase)?.ToString();
 
         // Aliases apply only when "filename" is blank. "name" wins over "file" whenever it is
         // present, even if empty.

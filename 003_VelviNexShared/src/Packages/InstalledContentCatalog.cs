@@ -17,14 +17,14 @@ public static class InstalledContentCatalog
     /// </summary>
     public static IReadOnlyList<InstalledContentEntry> ListInstalled(string baseDir, ContentKind kind)
     {
-        string pack = System.IO.Path.Combine(baseDir, PackagePaths.GetFolderName(kind));
-        if (!System.IO.Directory.Exists(pack))
+        string kindDir = System.IO.Path.Combine(baseDir, PackagePaths.GetFolderName(kind));
+        if (!System.IO.Directory.Exists(kindDir))
         {
             return Array.Empty<InstalledContentEntry>();
         }
 
         var list = new List<InstalledContentEntry>();
-        foreach (var dir in System.IO.Directory.EnumerateDirectories(pack))
+        foreach (var dir in System.IO.Directory.EnumerateDirectories(kindDir))
         {
             var id = System.IO.Path.GetFileName(dir);
             if (string.IsNullOrWhiteSpace(id))

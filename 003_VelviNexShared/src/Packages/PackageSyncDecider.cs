@@ -10,11 +10,11 @@ public static class PackageSyncDecider
         if (string.IsNullOrWhiteSpace(baseDir) || string.IsNullOrWhiteSpace(id))
             return false;
 
-        var kindDir = PackagePaths.GetPackageFolder(baseDir, kind, id);
-        if (!Directory.Exists(kindDir))
+        var packageDir = PackagePaths.GetPackageFolder(baseDir, kind, id);
+        if (!Directory.Exists(packageDir))
             return false;
 
-        var primary = PackagePaths.GetPrimaryFilePath(kindDir, kind, id);
+        var primary = PackagePaths.GetPrimaryFilePath(packageDir, kind, id);
         return File.Exists(primary);
     }
 
@@ -94,7 +94,7 @@ public static class PackageSyncDecider
             catch { return true; }
         }
 
-        // Primay decision remains hash-based. Timestamp is a supporting guard.
+        // Primary decision remains hash-based. Timestamp is a supporting guard.
         if (!string.IsNullOrWhiteSpace(remoteHash))
         {
             if (string.IsNullOrWhiteSpace(localHash) || !string.Equals(localHash, remoteHash, StringComparison.Ordinal))
