@@ -14,7 +14,7 @@ public static class ProfileService
     /// </summary>
     public static IProfileService Instance { get; set; } = new DefaultProfileService();
 
-    public static IEnumerable<VelviNex.Shared.Models.Profile> List() => Instance.List();
-    public static void Save(VelviNex.Shared.Models.Profile p) => Instance.Save(p);
-    public static bool TryLoad(string name, out VelviNex.Shared.Models.Profile? p) => Instance.TryLoad(name, out p);
+    public static IEnumerable<Profile> List() => Instance.List();
+    public static void Save(Profile p) => Instance.Save(p);
+    public static bool TryLoad(string name, out Profile? p) => Instance.TryLoad(name, out p);
 }

@@ -24,7 +24,7 @@ namespace VelviNex.Shared.Normalization
             rota.Operador ??= "";
             rota.PontoInicial ??= "";
             rota.PontoFinal ??= "";
-            rota.Elementos ??= new List<VelviNex.Shared.Models.Routes.Elemento>();
+            rota.Elementos ??= new List<Elemento>();
             rota.Veiculos ??= new List<string>();
 
             // Falls back to the file name without extension, e.g. linha12.rou gives linha12, and

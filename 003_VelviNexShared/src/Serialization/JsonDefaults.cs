@@ -89,12 +89,12 @@ public static class RouteJsonContract
           "distancia_m"
         });
 
-        // The traffic-light type is kept only for element types 3 and 4, and even there it is
-        // dropped when it is 0.
+        // The traffic-light type is kept only for intersections and traffic lights, and even there
+        // it is dropped when it is 0.
         if (el.TryGetValue("tipo", StringComparison.Ordinal, out var tipoTok) && tipoTok.Type == JTokenType.Integer)
         {
           int tipoVal = tipoTok.Value<int>();
-          if (tipoVal != 3 && tipoVal != 4)
+          if (tipoVal != (int)TipoElemento.Cruzamento && tipoVal != (int)TipoElemento.Semaforo)
             el.Remove("tipo_semaforo");
           else if (el.TryGetValue("tipo_semaforo", StringComparison.Ordinal, out var tsTok) && tsTok.Type == JTokenType.Integer && tsTok.Value<int>() == 0)
             el.Remove("tipo_semaforo");
@@ -105,12 +105,12 @@ public static class RouteJsonContract
         if (el.TryGetValue("pistas", StringComparison.Ordinal, out var pistasTok) && pistasTok.Type == JTokenType.Integer && pistasTok.Value<int>() == 1)
           el.Remove("pistas");
 
-        if (el.TryGetValue("tipo", StringComparison.Ordinal, out var lowTyped) && lowTyped.Type == JTokenType.Integer && lowTyped.Value<int>() == 14)
+        if (el.TryGetValue("tipo", StringComparison.Ordinal, out var pedagioTipoTok) && pedagioTipoTok.Type == JTokenType.Integer && pedagioTipoTok.Value<int>() == (int)TipoElemento.Pedagio)
         {
-          // For type 14, "lado_cabine" is restored after pruning removed it as 0, so the value 0
+          // For a toll, "lado_cabine" is restored after pruning removed it as 0, so the value 0
           // is still written explicitly.
           if (el["pedagio"] is JObject ped && !ped.ContainsKey("lado_cabine"))
-            ped["lado_cabine"] = 0;
+            ped["lado_cabine"] = (int)Lado.Direita;
         }
       }
     }

@@ -358,8 +358,8 @@ public static class RouteValidator
         }
 
         // Positions and Bounds
-        var items = platforms.Select(p => ("Platform", p.Numero.ToString(CultureInfo.InvariantCulture), (double)p.PosX, (double)p.PosY))
-            .Concat(gates.Select(g => ("Gate", g.Nome, (double)g.PosX, (double)g.PosY)))
+        var items = platforms.Select(p => ("Platform", p.Numero.ToString(CultureInfo.InvariantCulture), p.PosX, p.PosY))
+            .Concat(gates.Select(g => ("Gate", g.Nome, g.PosX, g.PosY)))
             .ToList();
 
         CheckCollisions(items, index, "Terminal", result);
@@ -412,8 +412,8 @@ public static class RouteValidator
             result.AddError("route.garage.gate_spot_conflict", $"{index + 1}|{string.Join(", ", conflictingGates)}");
         }
 
-        var items = spots.Select(s => ("Spot", s.Numero.ToString(CultureInfo.InvariantCulture), (double)s.PosX, (double)s.PosY))
-            .Concat(gates.Select(g => ("Gate", g.Nome, (double)g.PosX, (double)g.PosY)))
+        var items = spots.Select(s => ("Spot", s.Numero.ToString(CultureInfo.InvariantCulture), s.PosX, s.PosY))
+            .Concat(gates.Select(g => ("Gate", g.Nome, g.PosX, g.PosY)))
             .ToList();
 
         CheckCollisions(items, index, "Garage", result);
@@ -498,9 +498,9 @@ public static class RouteValidator
             result.AddError("route.posto.number_conflict", $"{index + 1}|{string.Join(", ", numberConflicts)}");
         }
 
-        var items = spots.Select(s => ("Spot", s.Numero.ToString(CultureInfo.InvariantCulture), (double)s.PosX, (double)s.PosY))
-            .Concat(pumps.Select(p => ("Pump", p.Numero.ToString(CultureInfo.InvariantCulture), (double)p.PosX, (double)p.PosY)))
-            .Concat(gates.Select(g => ("Gate", g.Nome, (double)g.PosX, (double)g.PosY)))
+        var items = spots.Select(s => ("Spot", s.Numero.ToString(CultureInfo.InvariantCulture), s.PosX, s.PosY))
+            .Concat(pumps.Select(p => ("Pump", p.Numero.ToString(CultureInfo.InvariantCulture), p.PosX, p.PosY)))
+            .Concat(gates.Select(g => ("Gate", g.Nome, g.PosX, g.PosY)))
             .ToList();
 
         CheckCollisions(items, index, "Fuel Station", result);
