@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using System.Linq; // Added for LINQ operations
+using System.Linq;
 using System.Globalization;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -16,7 +16,7 @@ namespace Wforms
     public static class Wf
     {
         // Funções com sufixos para todos os controlos principais
-        #region >?????? WinForms Snippet ??????
+        #region WinForms Snippet
         // Global defaults to control layout
         /// <summary>
         /// Default width for controls when not specified by user
@@ -124,8 +124,8 @@ namespace Wforms
         }
         #endregion
 
-        #region >?? label Wrappers (snippet: AddLabel/label) ??
-        // ? Recomendado: wrappers simples usadas pelo snippet (AddLabel, AddCheckBox, AddButton, AddTextBox)
+        #region label Wrappers (snippet: AddLabel/label)
+        // Recomendado: wrappers simples usadas pelo snippet (AddLabel, AddCheckBox, AddButton, AddTextBox)
         /// <summary>
         /// Cria um Label sem nome (wrapper para label).
         /// </summary>
@@ -137,7 +137,7 @@ namespace Wforms
         public static Label AddNamedLabel(string text, string name, Action<Label>? cfg = null) => label(text, name, cfg);
         #endregion
 
-        #region >?????? TextBox Wrappers (snippet: AddTextBox / textbox) ??
+        #region TextBox Wrappers (snippet: AddTextBox / textbox)
         /// <summary>
         /// Cria uma TextBox; se <paramref name="name"/> for informado, registra o binding na Form.
         /// Retorna a instância da TextBox.
@@ -145,14 +145,14 @@ namespace Wforms
         public static TextBox AddTextBox(string? name = null, Action<TextBox>? cfg = null) => textbox(name, cfg);
         #endregion
 
-        #region >?????? CheckBox Wrappers (snippet: AddCheckBox / check) ??
+        #region CheckBox Wrappers (snippet: AddCheckBox / check)
         /// <summary>
         /// Cria uma CheckBox e adiciona ao contexto atual (Form ou contêiner). Retorna a instância da CheckBox.
         /// </summary>
         public static CheckBox AddCheckBox(string text, bool val = false, string? name = null, Action<CheckBox>? cfg = null) => check(text, val, name, cfg);
         #endregion
 
-        #region >?????? Button Wrappers (snippet: AddButton / button) ??
+        #region Button Wrappers (snippet: AddButton / button)
         /// <summary>
         /// Cria um Button que executa a <paramref name="act"/> fornecida (Action), Func<Task>, ou abre um Form.
         /// Exemplo: Wf.AddButton("Salvar", () => { /* sync code */ });
@@ -162,7 +162,7 @@ namespace Wforms
         public static Button AddButton(string text, object act, Action<Button>? cfg = null) => button(text, act, cfg);
         #endregion
 
-        #region ?? Dialog Helpers
+        #region Dialog Helpers
         /// <summary>
         /// Exibe uma mensagem modal sincronizada com a UI thread.
         /// </summary>
@@ -188,7 +188,7 @@ namespace Wforms
         }
         #endregion
 
-        #region >?? Two-way binding helpers (snippet: Wf.Set / Wf.Get) ??
+        #region Two-way binding helpers (snippet: Wf.Set / Wf.Get)
         /// <summary>
         /// Envia um valor para o controle registrado com o nome informado no estado do App.
         /// - TextBox: aceita string (usa ToString)
@@ -333,7 +333,7 @@ namespace Wforms
 
         #endregion
 
-        #region >?? Display & Input Helpers (label/field/check/choose/date/number/progress/list/rich) ??
+        #region Display & Input Helpers (label/field/check/choose/date/number/progress/list/rich)
         // Helper to fix common mojibake (encoding misinterpretation) in combo strings
         private static string? FixMojibake(string? s)
         {
@@ -416,7 +416,7 @@ namespace Wforms
             {
                 BorderStyle = BorderStyle.Fixed3D,
                 Height = 2,
-                Width = DefaultWidth, // Use DefaultWidth
+                Width = DefaultWidth,
                 AutoSize = false
             }
         );
@@ -521,7 +521,7 @@ namespace Wforms
         {
             // A DropDownList only accepts values from its items, so free text set through Set is
             // not kept.
-            var cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = DefaultWidth }; // Use DefaultWidth
+            var cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = DefaultWidth };
             cb.Items.AddRange(items.Select(FixMojibake).ToArray());
             // The first item is preselected so Get never sees an empty selection on a non-empty
             // list.
@@ -529,7 +529,7 @@ namespace Wforms
             return Add(cb, cfg, name);
         }
 
-        // Fixed combo<T>: cache clean item texts, install owner-draw drawer once
+        // combo<T>: cache clean item texts, install owner-draw drawer once
         /// <summary>
         /// Cria um ComboBox a partir de um IEnumerable<T> mantendo o DataSource para acesso ao item.
         /// Usa owner-draw para manter texto decodificado de forma segura.
@@ -549,7 +549,7 @@ namespace Wforms
             var cb = new ComboBox
                 {
                     DropDownStyle = ComboBoxStyle.DropDownList,
-                    Width = DefaultWidth, // Use DefaultWidth
+                    Width = DefaultWidth,
                     DataSource = itemList
                 }
                 ;
@@ -585,11 +585,11 @@ namespace Wforms
         /// </summary>
         public static ListBox list(string[]? items = null, bool multi = false, string? name = null, Action<ListBox>? cfg = null)
         {
-            // EXPLICIT: ListBox creation with sensible defaults
+            // ListBox creation with sensible defaults
             var lb = new ListBox
             {
                 SelectionMode = multi ? SelectionMode.MultiSimple : SelectionMode.One,
-                Width = DefaultWidth, // Use DefaultWidth
+                Width = DefaultWidth,
                 Height = 120
             };
             // The items are added as given; unlike combo, they are not passed through the encoding
@@ -607,10 +607,8 @@ namespace Wforms
 
         #endregion
 
-        // Container & Layout
-
         // Container & Layout Functions
-        #region >?? Container Helpers (vstack/hstack/panel/group/scroll/note) ??
+        #region Container Helpers (vstack/hstack/panel/group/scroll/note)
 
         /// <summary>
         /// Cria um painel genérico (FlowLayoutPanel) e executa a build delegate dentro dele.
@@ -669,7 +667,7 @@ namespace Wforms
         }
         #endregion
 
-        #region >?? Manipulação de UI (menus, tooltip, status, radio, link) ??
+        #region Manipulação de UI (menus, tooltip, status, radio, link)
         private static Form _form => Ctx.Form;
         
         /// <summary>
@@ -843,7 +841,7 @@ namespace Wforms
                 // brought to the front after the menu: it is docked last and does not cover it.
                 ms.BringToFront();
                 try { EnsureContentHost().BringToFront(); } catch { }
-                Ctx.Menu = ms; // use NEW ctx.Menu
+                Ctx.Menu = ms;
             });
         }
 
@@ -893,7 +891,7 @@ namespace Wforms
             _form.Controls.Add(s);
             s.BringToFront();
             try { EnsureContentHost().BringToFront(); } catch { }
-            Ctx.StatusBar = s; // use NEW ctx.StatusBar
+            Ctx.StatusBar = s;
         });
 
         /// <summary>
@@ -909,7 +907,7 @@ namespace Wforms
                 FlowDirection = FlowDirection.TopDown,
                 AutoSize = true,
                 WrapContents = false,
-                Tag = "Wf.Radio" // <<---- marca o painel
+                Tag = "Wf.Radio" // marca o painel
             };
             for (int i = 0; i < options.Length; i++)
             {
@@ -921,7 +919,7 @@ namespace Wforms
         }
 
         /// <summary>
-        /// New enhanced radio() overload that preserves value tags on each radio button.
+        /// radio() overload that preserves value tags on each radio button.
         /// Keeps all radiobuttons in a single FlowLayoutPanel but stores typed value in the .Tag property.
         /// </summary>
         public static void radio<T>(IEnumerable<(string Text, T Value)> options, string name, T selectedValue, Action<FlowLayoutPanel>? cfg = null)
@@ -1134,7 +1132,7 @@ namespace Wforms
                 FlowDirection = FlowDirection.TopDown,
                 AutoSize = true,
                 WrapContents = false,
-                Margin = new Padding(0, 0, 0, DefaultGap) // Use DefaultGap
+                Margin = new Padding(0, 0, 0, DefaultGap)
             };
             // The flow break on the stack itself marks it so the parent flow panel starts a new
             // line after it.
@@ -1160,7 +1158,7 @@ namespace Wforms
                 FlowDirection = FlowDirection.LeftToRight,
                 AutoSize = true,
                 WrapContents = false,
-                Margin = new Padding(0, 0, 0, DefaultGap) // Use DefaultGap
+                Margin = new Padding(0, 0, 0, DefaultGap)
             };
             stack.SetFlowBreak(stack, true);
             _contextStack.Push(stack);
@@ -1215,7 +1213,7 @@ namespace Wforms
         }
         #endregion
 
-        #region >?? Nav ??
+        #region Nav
         /// <summary>
         /// Returns whether navigation back is possible via Navigate.
         /// </summary>
@@ -1271,7 +1269,7 @@ namespace Wforms
         }
         #endregion
 
-        #region >?? Navegação (CTX,SetRoot,Navigate,Back,RenderIntoCurrentForm/...) ??
+        #region Navegação (CTX,SetRoot,Navigate,Back,RenderIntoCurrentForm/...)
 
         private sealed class WfBuilderHolder : Control
         {
@@ -1538,7 +1536,6 @@ namespace Wforms
         /// <summary>
         /// Ponto de entrada do aplicativo; inicia o ciclo da aplicação e abre a Form principal.
         /// </summary>
-        // ?? Nova API de entrada (estilo SwiftUI)
         /// <summary>
         /// Inicia a aplicação WinForm com uma cena raiz. Sempre cria um novo contexto isolado.
         /// Vários Wf.Run() podem rodar em paralelo sem interferência.
@@ -1561,7 +1558,7 @@ namespace Wforms
             Application.Run(_form);
         }
 
-        // ?? Dialog com contexto isolado: sempre cria novo contexto, restaura anterior quando fecha
+        // Dialog com contexto isolado: sempre cria novo contexto, restaura anterior quando fecha
         /// <summary>
         /// Exibe um diálogo modal com contexto isolado. Sempre cria um novo contexto para o diálogo,
         /// que é automaticamente restaurado quando fecha.
@@ -1674,7 +1671,7 @@ namespace Wforms
             staThread.Start();
             // Join blocks the caller until the window closes; called from a UI thread, that
             // thread's window stops responding meanwhile.
-            staThread.Join(); // BLOCKS current thread until staThread completes
+            staThread.Join();
 
             return result;
         }
