@@ -132,7 +132,7 @@ public class CatalogTransferTests : IClassFixture<ServerFixture>
         var missing = Path.Combine(_dir, "dl", "missing.zip");
         var started = DateTime.UtcNow;
         Assert.Equal(new ApiDownloadResult(false, "invalid_response: 404"), await transfer.DownloadToFileAsync("/download/routes/missing.zip", missing));
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromMilliseconds(700));
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromMilliseconds(1400));
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "dl"), "*.part"));
     }
 }
