@@ -213,17 +213,17 @@ namespace VelviNex.Shared.Normalization
 
         private static void NormalizeByBodyType(Veiculo veh)
         {
-            bool hasArticulado = veh.Tipo == TipoVeiculo.Articulado;
-            bool hasBiarticulado = veh.Tipo == TipoVeiculo.Biarticulado;
+            bool isArticulado = veh.Tipo == TipoVeiculo.Articulado;
+            bool isBiarticulado = veh.Tipo == TipoVeiculo.Biarticulado;
 
             // The second car length is kept for articulated and bi-articulated bodies, the third
             // only for bi-articulated.
-            if (!hasArticulado && !hasBiarticulado)
+            if (!isArticulado && !isBiarticulado)
             {
                 veh.ComprimentoVagao2M = 0;
             }
 
-            if (!hasBiarticulado)
+            if (!isBiarticulado)
             {
                 veh.ComprimentoVagao3M = 0;
             }

@@ -23,8 +23,6 @@ public static class ElevatedUpdaterLauncher
         if (string.IsNullOrWhiteSpace(exePath))
             throw new InvalidOperationException("Não foi possível determinar o executável atual.");
 
-        var currentProcessId = Environment.ProcessId;
-
         Directory.CreateDirectory(UpdatePaths.GetUpdaterTempDir());
         var scriptPath = UpdatePaths.GetApplyScriptPath();
 
@@ -39,7 +37,7 @@ public static class ElevatedUpdaterLauncher
         using (var sha = SHA256.Create())
             scriptHash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(scriptContent)));
 
-        var pidStr = currentProcessId.ToString(CultureInfo.InvariantCulture);
+        var pidStr = Environment.ProcessId.ToString(CultureInfo.InvariantCulture);
         var args = $"-ExecutionPolicy Bypass -NoProfile -Command \"$b = [IO.File]::ReadAllBytes({Quote(scriptPath)}); " +
                    $"if ([BitConverter]::ToString([Security.Cryptography.SHA256]::Create().ComputeHash($b)) -ne '{scriptHash}') {{ exit 1 }}; " +
                    "& ([ScriptBlock]::Create([Text.Encoding]::UTF8.GetString($b))) " +
