@@ -1,5 +1,5 @@
 // Stand-in for Windows DPAPI (System.Security.Cryptography.ProtectedData), compiled into
-// 003_VelviNexShared only where the OS is not Windows; Windows keeps the real package.
+// VelviNexShared only where the OS is not Windows; Windows keeps the real package.
 // Data is sealed with AES-GCM under a per-user key kept in a file in the user's home folder; the
 // optional entropy and the scope are bound as associated data, so other entropy or changed bytes
 // fail to unprotect with CryptographicException.
