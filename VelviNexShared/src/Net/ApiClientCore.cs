@@ -393,8 +393,8 @@ namespace VelviNex.Shared.Net
 
                 // HttpContent is consumed by sending, so the retry needs a fresh instance built
                 // from the same JSON.
-                using var content1 = new StringContent(json, Encoding.UTF8, "application/json");
-                using var response = await send(content1).ConfigureAwait(false);
+                using var content = new StringContent(json, Encoding.UTF8, "application/json");
+                using var response = await send(content).ConfigureAwait(false);
 
                 var result = await ReadJsonResponseAsync(response).ConfigureAwait(false);
 
@@ -416,8 +416,8 @@ namespace VelviNex.Shared.Net
 
                 ApplyJwt();
 
-                using var content2 = new StringContent(json, Encoding.UTF8, "application/json");
-                using var retryResponse = await send(content2).ConfigureAwait(false);
+                using var retryContent = new StringContent(json, Encoding.UTF8, "application/json");
+                using var retryResponse = await send(retryContent).ConfigureAwait(false);
 
                 return await ReadJsonResponseAsync(retryResponse).ConfigureAwait(false);
             }
@@ -603,10 +603,10 @@ namespace VelviNex.Shared.Net
         private static void NormalizeResponse(Dictionary<string, object> result)
         {
             if (result.TryGetValue("success", out var successValue) &&
-                successValue is string ss &&
-                bool.TryParse(ss, out var ssBool))
+                successValue is string successText &&
+                bool.TryParse(successText, out var parsedSuccess))
             {
-                result["success"] = ssBool;
+                result["success"] = parsedSuccess;
             }
 
             // Copies user fields to the top level without overwriting existing keys; "user_id"

@@ -50,8 +50,8 @@ namespace VelviNex.Shared.Net.Transfer
 
                 var http = _api.DownloadHttpClient;
                 var fullUrl = _api.BuildUrl(endpoint);
-                var content = File.OpenRead(localFilePath);
-                await using var contentDisposal = content.ConfigureAwait(false);
+                var fileStream = File.OpenRead(localFilePath);
+                await using var fileStreamDisposal = fileStream.ConfigureAwait(false);
 
                 using var form = new MultipartFormDataContent();
                 using var req = new HttpRequestMessage(HttpMethod.Post, fullUrl) { Content = form };
@@ -66,8 +66,8 @@ namespace VelviNex.Shared.Net.Transfer
                 // The length comes from the open file, so the request declares a fixed size and
                 // progress reports (sent, total).
                 using var fileContent = new ProgressableStreamContent(
-                    content,
-                    content.Length,
+                    fileStream,
+                    fileStream.Length,
                     onProgress,
                     bufferSize: 81920
                 );
@@ -279,7 +279,7 @@ namespace VelviNex.Shared.Net.Transfer
                     dict["success"] = resp.IsSuccessStatusCode;
 
                 // A "success" sent as the string "true" or "false" is turned into a bool.
-                if (dict.TryGetValue("success", out var sObj) && sObj is string ss && bool.TryParse(ss, out var parsed))
+                if (dict.TryGetValue("success", out var successValue) && successValue is string successText && bool.TryParse(successText, out var parsed))
                     dict["success"] = parsed;
 
                 if (resp != null && !resp.IsSuccessStatusCode && !dict.ContainsKey("message"))
