@@ -1380,7 +1380,7 @@ namespace Wforms
                             var st = ex.StackTrace;
                             if (!string.IsNullOrWhiteSpace(st))
                             {
-                                var first = st.Split(new[] { '\n', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+                                var first = st.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
                                 if (!string.IsNullOrWhiteSpace(first)) msg = msg + "\n\n" + first;
                             }
                             MessageBox.Show(_form, msg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1492,12 +1492,12 @@ namespace Wforms
             if (n == 0) return;
             // Children are copied first because removing them while iterating Controls would
             // change the collection during enumeration.
-            var tmp = new Control[n];
-            parent.Controls.CopyTo(tmp, 0);
+            var children = new Control[n];
+            parent.Controls.CopyTo(children, 0);
             parent.SuspendLayout();
             try
             {
-                foreach (var c in tmp)
+                foreach (var c in children)
                 {
                     try
                     {
