@@ -21,8 +21,8 @@ public static class VehicleContentService
         if (string.IsNullOrWhiteSpace(velPath))
             throw new ArgumentException("Invalid vehicle path.", nameof(velPath));
 
-        if (!System.IO.File.Exists(velPath))
-            throw new System.IO.FileNotFoundException("Vehicle file not found.", velPath);
+        if (!File.Exists(velPath))
+            throw new FileNotFoundException("Vehicle file not found.", velPath);
 
         if (!CryptoBridge.TryReadUtf8(CryptoMode.Vehicles, velPath, out var json))
             throw new InvalidOperationException("Failed to decrypt vehicle file.");
@@ -40,7 +40,7 @@ public static class VehicleContentService
                 // Every error goes into one message as Code[Message], joined with " | ", e.g.
                 // "A[x] | B[y]".
                 var joined = string.Join(" | ", res.Errors.Select(e => e.Code + "[" + e.Message + "]"));
-                throw new Validation.VehicleValidationException(res.Errors, joined);
+                throw new VehicleValidationException(res.Errors, joined);
             }
         }
 

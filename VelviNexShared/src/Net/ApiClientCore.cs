@@ -71,7 +71,7 @@ namespace VelviNex.Shared.Net
             }))
             {
                 // Downloads may run for any length of time; cancellation is left to the caller.
-                Timeout = System.Threading.Timeout.InfiniteTimeSpan
+                Timeout = Timeout.InfiniteTimeSpan
             };
 
             // Without this, a server that ignores the 100-continue handshake delays each POST and

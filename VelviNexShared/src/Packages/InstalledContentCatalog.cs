@@ -17,23 +17,23 @@ public static class InstalledContentCatalog
     /// </summary>
     public static IReadOnlyList<InstalledContentEntry> ListInstalled(string baseDir, ContentKind kind)
     {
-        string kindDir = System.IO.Path.Combine(baseDir, PackagePaths.GetFolderName(kind));
-        if (!System.IO.Directory.Exists(kindDir))
+        string kindDir = Path.Combine(baseDir, PackagePaths.GetFolderName(kind));
+        if (!Directory.Exists(kindDir))
         {
             return Array.Empty<InstalledContentEntry>();
         }
 
         var list = new List<InstalledContentEntry>();
-        foreach (var dir in System.IO.Directory.EnumerateDirectories(kindDir))
+        foreach (var dir in Directory.EnumerateDirectories(kindDir))
         {
-            var id = System.IO.Path.GetFileName(dir);
+            var id = Path.GetFileName(dir);
             if (string.IsNullOrWhiteSpace(id))
             {
                 continue;
             }
 
             string primary = PackagePaths.GetPrimaryFilePath(dir, kind, id);
-            if (!System.IO.File.Exists(primary))
+            if (!File.Exists(primary))
             {
                 continue;
             }

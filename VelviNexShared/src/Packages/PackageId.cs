@@ -15,7 +15,7 @@ public static class PackageId
         id = (id ?? "").Trim().ToLowerInvariant();
         if (string.IsNullOrWhiteSpace(id)) return "";
 
-        var invalid = System.IO.Path.GetInvalidFileNameChars();
+        var invalid = Path.GetInvalidFileNameChars();
         var safe = new string(id.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
         // Collapses runs of replaced characters, e.g. "a<>b" becomes "a__b" and then "a_b";
         // leading and trailing underscores are then dropped.
@@ -34,7 +34,7 @@ public static class PackageId
 
         var candidate = !string.IsNullOrWhiteSpace(meta.Id)
             ? meta.Id
-            : System.IO.Path.GetFileNameWithoutExtension(meta.Filename ?? "");
+            : Path.GetFileNameWithoutExtension(meta.Filename ?? "");
         return Normalize(kind, candidate);
     }
 }

@@ -86,7 +86,7 @@ public static class PackageSyncDecider
         {
             try
             {
-                var fi = new System.IO.FileInfo(primaryPath);
+                var fi = new FileInfo(primaryPath);
                 var localLastWrite = new DateTimeOffset(fi.LastWriteTimeUtc, TimeSpan.Zero);
                 if (localLastWrite < remoteUpdatedAt.Value)
                     return true;

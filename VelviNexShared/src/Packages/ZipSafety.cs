@@ -20,7 +20,7 @@ public static class ZipSafety
         foreach (var entry in archive.Entries)
         {
             var entryFullPath = Path.GetFullPath(Path.Combine(destinationPath, entry.FullName));
-            if (!entryFullPath.StartsWith(destinationFullPath, System.StringComparison.OrdinalIgnoreCase))
+            if (!entryFullPath.StartsWith(destinationFullPath, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Unsafe zip entry: " + entry.FullName);
         }
     }

@@ -60,7 +60,7 @@ public static class RouteJsonContract
 
     // Header fields are always written, even when zero or empty, so every saved route keeps its
     // identifying keys.
-    PruneDefaults(jo, new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+    PruneDefaults(jo, new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
       "id_rota",
       "nome_rota",
@@ -82,7 +82,7 @@ public static class RouteJsonContract
         if (els[i] is not JObject el)
           continue;
 
-        PruneDefaults(el, new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+        PruneDefaults(el, new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
           "tipo",
           "ordem",
@@ -119,7 +119,7 @@ public static class RouteJsonContract
   }
 
   /// <summary>Remove chaves nulas, strings vazias, zeros inteiros, floats ~0 e objetos/arrays vazios (exceto raiz).</summary>
-  private static void PruneDefaults(JObject obj, System.Collections.Generic.HashSet<string> keep)
+  private static void PruneDefaults(JObject obj, HashSet<string> keep)
   {
     // Iterates over a copy of the properties, because removing from the live collection during
     // enumeration would throw.
@@ -149,7 +149,7 @@ public static class RouteJsonContract
 
       // Floats within 1e-7 of zero count as defaults; for example, 5e-8 is removed while 1e-6 is
       // kept.
-      if (val.Type == JTokenType.Float && System.Math.Abs(val.Value<double>()) < 1e-7)
+      if (val.Type == JTokenType.Float && Math.Abs(val.Value<double>()) < 1e-7)
       {
         obj.Remove(prop.Name);
         continue;
@@ -165,7 +165,7 @@ public static class RouteJsonContract
       {
         // Nested objects are pruned with no keep-list, and an object left empty is then removed
         // from its parent.
-        PruneDefaults(subObj, new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase));
+        PruneDefaults(subObj, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
         if (!subObj.Properties().Any())
           obj.Remove(prop.Name);
       }

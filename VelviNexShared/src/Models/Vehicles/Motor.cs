@@ -21,7 +21,7 @@ public class Motor
     /// <summary>
     /// Kept for old callers; reads and writes go to TorqueNm.
     /// </summary>
-    [System.Obsolete("Use TorqueNm")]
+    [Obsolete("Use TorqueNm")]
     public int Torque
     {
         get => TorqueNm;
