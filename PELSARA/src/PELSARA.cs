@@ -392,8 +392,7 @@ namespace PELSARA
                 map.Remove(key);
             }
 
-            var buf = new MemorySoundBuffer(data);
-            map[key] = buf;
+            map[key] = new MemorySoundBuffer(data);
         }
 
         public static FMOD.Sound Load2DSoundFromMemory(string key, byte[] data)
